@@ -76,10 +76,10 @@ public sealed class RequestState {
   public AcceptedRequest Accept(byte kind, byte[] payload, long now) {
     lock (gate) {
       Check(now); if (finished || ended) throw new Exception("request arrived after settlement");
-      int offset = kind == CairnFrame.RequestArmed ? 8 : 0;
-      if (kind == CairnFrame.Request || kind == CairnFrame.RequestArmed) {
+      int offset = kind == CairnFrame.Next ? 8 : 0;
+      if (kind == CairnFrame.Request || kind == CairnFrame.Next) {
         if (wholeScript || payload.Length < offset + RequestHeaderBytes || payload.Length > 1048546) throw new Exception("request payload is invalid");
-        if (kind == CairnFrame.RequestArmed ? current == 0 || CairnFrame.GetU64(payload, 0) != current : current != 0) throw new Exception(kind == CairnFrame.RequestArmed ? "completion does not match request" : "request is already outstanding");
+        if (kind == CairnFrame.Next ? current == 0 || CairnFrame.GetU64(payload, 0) != current : current != 0) throw new Exception(kind == CairnFrame.Next ? "completion does not match request" : "request is already outstanding");
         uint budget = CairnFrame.GetU32(payload, offset + 8); if (budget == 0 || budget > 180000) throw new Exception("request budget is out of range");
         var input = new byte[payload.Length - offset - RequestHeaderBytes]; Buffer.BlockCopy(payload, offset + RequestHeaderBytes, input, 0, input.Length);
         ulong id = CairnFrame.GetU64(payload, offset); if (prepared != 0 && (prepared != id || preparedUntil > checked(now + budget))) throw new Exception("prepared request does not match");
@@ -88,8 +88,8 @@ public sealed class RequestState {
         return new AcceptedRequest(armed, input);
       }
       if (prepared != 0) throw new Exception("prepared request is missing");
-      if (kind == CairnFrame.Completion) { if (wholeScript || payload.Length != 8 || current == 0 || CairnFrame.GetU64(payload, 0) != current) throw new Exception("completion does not match request"); current = 0; Changed.Set(); return null; }
-      if (kind != CairnFrame.InputEnd || payload.Length != 0 || !wholeScript && current != 0) throw new Exception("input cannot end with an outstanding request"); ended = true; return null;
+      if (kind == CairnFrame.Complete) { if (wholeScript || payload.Length != 8 || current == 0 || CairnFrame.GetU64(payload, 0) != current) throw new Exception("completion does not match request"); current = 0; Changed.Set(); return null; }
+      if (kind != CairnFrame.EndInput || payload.Length != 0 || !wholeScript && current != 0) throw new Exception("input cannot end with an outstanding request"); ended = true; return null;
     }
   }
 }
@@ -187,10 +187,10 @@ public sealed class OwnerRelay : System.IDisposable {
   readonly BlockingCollection<Command> outgoing = new BlockingCollection<Command>(2);
   void Forward(Stream supervisor) {
     ulong sequence = 3;
-    try { foreach (var command in outgoing.GetConsumingEnumerable()) { if (command.Armed != null) CairnFrame.Write(supervisor, CairnFrame.Reply, run, sequence++, command.Armed); CairnFrame.Write(supervisor, command.Frame.Kind, run, sequence++, command.Frame.Payload); } } catch { Stop(); }
+    try { foreach (var command in outgoing.GetConsumingEnumerable()) { if (command.Armed != null) CairnFrame.Write(supervisor, CairnFrame.Armed, run, sequence++, command.Armed); CairnFrame.Write(supervisor, command.Frame.Kind, run, sequence++, command.Frame.Payload); } } catch { Stop(); }
   }
   void ReadOwner() { try { while (true) {
-    var item = reader.Read(); if (item.Kind == CairnFrame.Acknowledgement) { lock (writing) { if (!terminal) throw new Exception("terminal acknowledgement arrived early"); acknowledgement = item; } acknowledged.Set(); return; }
+    var item = reader.Read(); if (item.Kind == CairnFrame.TerminalAck) { lock (writing) { if (!terminal) throw new Exception("terminal acknowledgement arrived early"); acknowledgement = item; } acknowledged.Set(); return; }
     if (terminal) throw new Exception("command arrived after terminal"); try {
     if (closing != 0) throw new Exception("command arrived after stop");
     if (item.Kind == CairnFrame.Cancel) { if (item.Payload.Length != 0) throw new Exception("cancel payload is invalid"); Stop(); outgoing.TryAdd(new Command { Frame = item }); continue; }
@@ -207,7 +207,7 @@ public sealed class OwnerRelay : System.IDisposable {
         if (item.Payload.Length != 17) throw new Exception("supervisor terminal is invalid");
         lock (timing) closing = 1; if (state.Cause == 124) item.Payload[0] |= 2; else if (state.Cause != 0) item.Payload[0] |= 4; outgoing.CompleteAdding(); return item;
       }
-      if (item.Kind == CairnFrame.Ready && item.Payload.Length == 20 && !ready) { ready = true; Arm(); } else if (item.Kind != CairnFrame.Reply || item.Payload.Length != 16 || !ready) throw new Exception("worker reply is invalid"); lock (writing) CairnFrame.Write(owner, item.Kind, run, Sent++, item.Payload);
+      if (item.Kind == CairnFrame.Ready && item.Payload.Length == 20 && !ready) { ready = true; Arm(); } else if (item.Kind != CairnFrame.Armed || item.Payload.Length != 16 || !ready) throw new Exception("worker reply is invalid"); lock (writing) CairnFrame.Write(owner, item.Kind, run, Sent++, item.Payload);
     }
   }
   public ulong PublishTerminal(byte[] payload) {
@@ -215,5 +215,42 @@ public sealed class OwnerRelay : System.IDisposable {
   }
   public CairnFrame.Item ReadAck(long until) { if (!acknowledged.WaitOne((int)CairnAtomicGuardian.RemainingAt(until, CairnAtomicGuardian.Now)) || acknowledgement == null) throw new Exception("terminal acknowledgement is missing"); return acknowledgement; }
   public void Dispose() { disposed = true; outgoing.CompleteAdding(); }
+}
+public sealed class WorkerSession : System.IDisposable {
+  // WaitForMultipleObjects is a Win32 API name/semantics.
+  [DllImport("kernel32.dll", SetLastError=true)] static extern uint WaitForMultipleObjects(uint count, IntPtr[] handles, bool all, uint milliseconds);
+  readonly Stream guardian; readonly CairnFrame.Reader reader; readonly byte[] run; readonly Action<long> arm; readonly RequestState state; readonly WorkerPipes pipes; readonly EventWaitHandle cancel; readonly object writing = new object(); ulong sent = 1;
+  public string SourcePath { get; private set; }
+  public IntPtr[] ChildHandles { get { return pipes.ChildHandles; } }
+  public uint Cause { get { return state.Cause; } }
+  public WorkerSession(Stream guardian, CairnFrame.Reader reader, byte[] run, long runUntil, string runId, Action<long> arm) {
+    this.guardian = guardian; this.reader = reader; this.run = run; this.arm = arm;
+    var item = reader.Read(); if (item.Kind != CairnFrame.Launch || item.Payload.Length < 10 || item.Payload[0] > 1) throw new Exception("launch payload is invalid");
+    SourcePath = new UTF8Encoding(false, true).GetString(item.Payload, 9, item.Payload.Length - 9);
+    state = new RequestState(runUntil, item.Payload[0] == 1, checked((long)CairnFrame.GetU64(item.Payload, 1)), CairnAtomicGuardian.Now);
+    try { pipes = new WorkerPipes(); cancel = EventWaitHandle.OpenExisting("Local\\" + runId + "-cancel"); } catch { Dispose(); throw; }
+    arm(state.Cutoff);
+  }
+  void Send(byte kind, byte[] payload) { lock (writing) CairnFrame.Write(guardian, kind, run, sent++, payload); }
+  void ReadGuardian() { try { while (true) {
+    var item = reader.Read(); long now = CairnAtomicGuardian.Now;
+    if (item.Kind == CairnFrame.Armed) state.Prepare(item.Payload, now); else if (item.Kind == CairnFrame.Cancel) state.Cancel(now);
+    else { var accepted = state.Accept(item.Kind, item.Payload, now); if (accepted != null) { pipes.Write(accepted.Input, 0); Send(CairnFrame.Armed, accepted.Armed); } else if (item.Kind == CairnFrame.EndInput) pipes.EndInput(); }
+    arm(state.Cutoff);
+  } } catch { state.Cancel(CairnAtomicGuardian.Now); } }
+  public void RunWorker(CairnAtomicJob.Child worker, IntPtr owner, long bootstrapUntil) {
+    pipes.ReleaseChildEnds(); pipes.StartPumps(delegate { state.Cancel(CairnAtomicGuardian.Now); }, bootstrapUntil); CairnAtomicJob.Resume(worker);
+    var ready = new byte[20]; CairnFrame.PutU32(ready, 0, worker.Pid); CairnFrame.PutU64(ready, 4, ulong.Parse(CairnAtomicJob.Birth(worker.Process), System.Globalization.CultureInfo.InvariantCulture)); CairnFrame.PutU64(ready, 12, (ulong)state.Cutoff); Send(CairnFrame.Ready, ready);
+    var listener = new Thread(ReadGuardian); listener.IsBackground = true; listener.Start();
+    var handles = new[] { worker.Process, owner, cancel.SafeWaitHandle.DangerousGetHandle(), state.Changed.SafeWaitHandle.DangerousGetHandle() };
+    while (!state.Done(CairnAtomicGuardian.Now)) {
+      uint signaled = WaitForMultipleObjects(4, handles, false, CairnAtomicGuardian.RemainingAt(state.Cutoff, CairnAtomicGuardian.Now));
+      if (signaled == 0) state.Finish(CairnAtomicJob.ExitCode(worker.Process), CairnAtomicGuardian.Now); else if (signaled == 1 || signaled == 2) state.Cancel(CairnAtomicGuardian.Now); else if (signaled != 3 && signaled != 0x102) throw new Win32Exception(Marshal.GetLastWin32Error(), "worker wait");
+      arm(state.Cutoff);
+    }
+  }
+  public bool Drain(long until) { return pipes.Drain(until); }
+  public void Terminal(byte[] payload) { Send(CairnFrame.Terminal, payload); }
+  public void Dispose() { if (pipes != null) pipes.Dispose(); if (cancel != null) cancel.Dispose(); }
 }
 }
