@@ -193,7 +193,7 @@ public sealed class CairnAtomicGuardian : IDisposable
             int parent = Process.GetCurrentProcess().Id;
             // Arguments follow Main's order: root, parent pid, parent creation time, started,
             // runUntil, grace.
-            string command = '"' + executable + "\" \"" + root + "\" " + parent + " " + Birth(GetCurrentProcess()) + " " + started + " " + runUntil + " " + grace;
+            string command = '"' + executable + "\" \"" + root + new string('\\', root.Length - root.TrimEnd('\\').Length) + "\" " + parent + " " + Birth(GetCurrentProcess()) + " " + started + " " + runUntil + " " + grace;
             Startup line = new Startup(); line.Size = Marshal.SizeOf(typeof(Startup));
             Child child;
             // All three inherited stdio handles are intentionally unbound.

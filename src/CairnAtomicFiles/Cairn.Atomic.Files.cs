@@ -259,7 +259,7 @@ namespace CairnAtomicFiles {
         private struct IoStatus { public IntPtr Status, Information; }
         private struct ObjectAttributes { public int Length; public IntPtr Root, Name; public uint Attributes; public IntPtr Security, Quality; }
         private struct UnicodeString { public ushort Length, MaximumLength; public IntPtr Buffer; }
-        internal const uint InspectAccess = 0x00120081, DeleteAccess = 0x00010000, FullControl = 0x1f00ff, ReadAccess = unchecked((uint)0xA01200A9);
+        internal const uint InspectAccess = 0x00120081, DeleteAccess = 0x00010000, FullControl = 0x1f01ff, ReadAccess = unchecked((uint)0xA01200A9);
         private const uint AttributeAccess = 0x00120080;
         internal const uint CreateNewDisposition = 2, OpenExistingDisposition = 1, FileOpenIfDisposition = 3;
         private const uint FileShareAll = 7, DirectoryFile = 0x1, SynchronousNonAlert = 0x20, CaseInsensitive = 0x40, FileOpenReparsePoint = 0x00200000;
