@@ -154,7 +154,7 @@ public static class CairnAtomicSession {
                 server.EndWaitForConnection(connection); uint pipePid;
                 if (!GetNamedPipeClientProcessId(server.SafePipeHandle.DangerousGetHandle(), out pipePid) || pipePid != supervisor.Pid) return null;
                 byte[] assign = new byte[12]; CairnFrame.PutU64(assign, 0, (ulong)runUntil); CairnFrame.PutU32(assign, 8, (uint)grace);
-                CairnFrame.Write(server, (byte)4, runBytes, 1, assign);
+                CairnFrame.Write(server, CairnFrame.Budget, runBytes, 1, assign);
                 CairnFrame.Item terminal; try { terminal = relay.Exchange(server); } catch (Exception) { if (!supervisorKilled) throw; terminal = null; }
                 SupervisorOutcome outcome = new SupervisorOutcome();
                 if (terminal == null) {
@@ -163,11 +163,11 @@ public static class CairnAtomicSession {
                     outcome.Exited = WaitForSingleObject(supervisor.Process, CairnAtomicGuardian.RemainingAt(maxCleanupUntil, CairnAtomicGuardian.Now)) == 0;
                     return outcome;
                 }
-                if (terminal.Kind != 8 || terminal.Payload.Length != 17) return null;
+                if (terminal.Kind != CairnFrame.Terminal || terminal.Payload.Length != 17) return null;
                 outcome.WorkerExit = CairnFrame.GetU32(terminal.Payload, 1); outcome.CleanupUntil = checked((long)CairnFrame.GetU64(terminal.Payload, 5));
                 outcome.Exited = WaitForSingleObject(supervisor.Process, CairnAtomicGuardian.RemainingAt(CairnBudget.KillAt(outcome.CleanupUntil, grace), CairnAtomicGuardian.Now)) == 0;
                 outcome.Flags = terminal.Payload[0];
-                outcome.Clean = outcome.Exited && CairnAtomicJob.ExitCode(supervisor.Process) == 0 && (outcome.Flags & 1) != 0 && CairnFrame.GetU32(terminal.Payload, 13) == 0;
+                outcome.Clean = outcome.Exited && CairnAtomicJob.ExitCode(supervisor.Process) == 0 && (outcome.Flags & CairnStatus.SupervisorClean) != 0 && CairnFrame.GetU32(terminal.Payload, 13) == 0;
                 return outcome;
             } finally {
                 Interlocked.Exchange(ref softUntil, long.MaxValue);
@@ -202,7 +202,7 @@ public static class CairnAtomicSession {
                 if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle.DangerousGetHandle(), out serverPid) || serverPid != guardianPid) return 1;
                 CairnFrame.Reader reader = new CairnFrame.Reader(pipe, runBytes);
                 CairnFrame.Item record = reader.Read();
-                if (record.Kind != 4 || record.Payload.Length != 12) return 1;
+                if (record.Kind != CairnFrame.Budget || record.Payload.Length != 12) return 1;
                 long runUntil = checked((long)CairnFrame.GetU64(record.Payload, 0)); long grace = CairnFrame.GetU32(record.Payload, 8);
                 if (grace < 4L || grace > 10000L || CairnAtomicGuardian.Now >= runUntil) return 1;
                 using (CairnAtomicStreams.WorkerSession relay = new CairnAtomicStreams.WorkerSession(pipe, reader, runBytes, runUntil, run,
@@ -212,7 +212,7 @@ public static class CairnAtomicSession {
                     CairnAtomicJob.Child worker = job.StartPiped(WorkerProgram, workerCommand, Environment.SystemDirectory, relay.ChildHandles);
                     try {
                         job.Verify(worker); job.RequireSoleHandle(); relay.RunWorker(worker, owner, start + 30000L);
-                        bool expired = relay.Cause == 124u;
+                        bool expired = relay.Cause == CairnStatus.Deadline;
                         long cleanupUntil = CairnBudget.CleanupUntil(CairnAtomicGuardian.Now, runUntil, grace);
                         CairnBudget.RequirePartition(CairnAtomicGuardian.Now, cleanupUntil, grace);
                         job.Terminate(); long supervisorUntil = CairnBudget.SupervisorUntil(cleanupUntil, grace);
@@ -220,7 +220,7 @@ public static class CairnAtomicSession {
                         bool drained = relay.Drain(supervisorUntil);
                         while (job.Active() != 0 && CairnAtomicGuardian.Now < supervisorUntil) WaitForSingleObject(worker.Process, 1);
                         uint active = job.Active();
-                        byte[] terminal = new byte[17]; terminal[0] = (byte)((active == 0 && drained ? 1 : 0) | (expired ? 2 : relay.Cause != 0 ? 4 : 0));
+                        byte[] terminal = new byte[17]; terminal[0] = (byte)((active == 0 && drained ? CairnStatus.SupervisorClean : 0) | (expired ? CairnStatus.SupervisorDeadline : relay.Cause != 0 ? CairnStatus.SupervisorFault : 0));
                         CairnFrame.PutU32(terminal, 1, CairnAtomicJob.ExitCode(worker.Process)); CairnFrame.PutU64(terminal, 5, (ulong)cleanupUntil); CairnFrame.PutU32(terminal, 13, active);
                         relay.Terminal(terminal); return active == 0 && drained ? 0 : 1;
                     } finally { try { CairnAtomicJob.CleanupChild(worker, CairnAtomicGuardian.RemainingAt(checked(runUntil + grace), CairnAtomicGuardian.Now)); } finally { CloseHandle(worker.Thread); CloseHandle(worker.Process); } }
@@ -263,14 +263,14 @@ public static class CairnAtomicSession {
                 byte[] origins = new byte[32]; using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(origins);
                 byte[] dialogue = new byte[64]; CairnFrame.PutU32(dialogue, 0, guardianPid); CairnFrame.PutU64(dialogue, 4, guardianBirth); CairnFrame.PutU32(dialogue, 12, (uint)ownerPid);
                 CairnFrame.PutU64(dialogue, 16, ownerBirth); CairnFrame.PutU64(dialogue, 24, (ulong)start); Buffer.BlockCopy(origins, 0, dialogue, 32, 32);
-                ulong sequence = 1; CairnFrame.Write(serverStream, (byte)1, runBytes, sequence++, dialogue);
+                ulong sequence = 1; CairnFrame.Write(serverStream, CairnFrame.ServerHello, runBytes, sequence++, dialogue);
                 CairnFrame.Reader clientReader = new CairnFrame.Reader(serverStream, runBytes); CairnFrame.Item clientHello = clientReader.Read();
-                if (clientHello.Kind != 2 || clientHello.Payload.Length != 64) return 1;
+                if (clientHello.Kind != CairnFrame.ClientProof || clientHello.Payload.Length != 64) return 1;
                 byte[] serverOrigin = new byte[32], clientOrigin = new byte[32]; Buffer.BlockCopy(clientHello.Payload, 0, serverOrigin, 0, 32); Buffer.BlockCopy(clientHello.Payload, 32, clientOrigin, 0, 32);
                 if (!Constant(Proof("client", secret, run, (uint)ownerPid, ownerBirth, guardianPid, guardianBirth, (ulong)start, origins, serverOrigin), clientOrigin)) return 1;
                 if (WaitForMultipleObjects(1, new IntPtr[] { owner }, false, 0) != 258u) return 1;
-                CairnFrame.Write(serverStream, (byte)3, runBytes, sequence++, Proof("server", secret, run, (uint)ownerPid, ownerBirth, guardianPid, guardianBirth, (ulong)start, origins, serverOrigin));
-                CairnFrame.Item assign = clientReader.Read(); if (assign.Kind != 4 || assign.Payload.Length != 28) return 1;
+                CairnFrame.Write(serverStream, CairnFrame.ServerProof, runBytes, sequence++, Proof("server", secret, run, (uint)ownerPid, ownerBirth, guardianPid, guardianBirth, (ulong)start, origins, serverOrigin));
+                CairnFrame.Item assign = clientReader.Read(); if (assign.Kind != CairnFrame.Budget || assign.Payload.Length != 28) return 1;
                 long runUntil = checked((long)CairnFrame.GetU64(assign.Payload, 0)), ownerLeaseUntil = checked((long)CairnFrame.GetU64(assign.Payload, 8));
                 long requestedGrace = checked((long)CairnFrame.GetU64(assign.Payload, 16)); long grace = CairnFrame.GetU32(assign.Payload, 24);
                 if (runUntil < 1 || ownerLeaseUntil < 1 || requestedGrace < 1 || runUntil > 180000L || grace < 4L || grace > 10000L) return 1;
@@ -278,16 +278,16 @@ public static class CairnAtomicSession {
                 long ownerUntil = checked(start + ownerLeaseUntil), effectiveRunUntil = Math.Min(checked(start + runUntil), ownerUntil), watchdogUntil = checked(start + requestedGrace), relayUntil = checked(effectiveRunUntil + grace);
                 if (CairnAtomicGuardian.Now >= watchdogUntil) return 1;
                 byte[] timers = new byte[40]; CairnFrame.PutU64(timers, 0, (ulong)start); CairnFrame.PutU64(timers, 8, (ulong)ownerUntil); CairnFrame.PutU64(timers, 16, (ulong)effectiveRunUntil); CairnFrame.PutU64(timers, 24, (ulong)watchdogUntil); CairnFrame.PutU64(timers, 32, (ulong)relayUntil);
-                CairnFrame.Write(serverStream, (byte)5, runBytes, sequence++, timers); Arm(watchdogUntil); System.Threading.Interlocked.Exchange(ref runUntilShared, effectiveRunUntil); System.Threading.Interlocked.Exchange(ref graceShared, grace); cleanupOnOwnerLoss = true;
+                CairnFrame.Write(serverStream, CairnFrame.BudgetBound, runBytes, sequence++, timers); Arm(watchdogUntil); System.Threading.Interlocked.Exchange(ref runUntilShared, effectiveRunUntil); System.Threading.Interlocked.Exchange(ref graceShared, grace); cleanupOnOwnerLoss = true;
                 using (CairnAtomicFiles.StagedRun staged = CairnAtomicFiles.StagedRun.Begin(run, sequence)) {
                 CairnAtomicFiles.RunBinding binding = staged.Binding;
                 try {
                 byte[] staging = Encoding.UTF8.GetBytes(binding.Path), folder = Encoding.UTF8.GetBytes(binding.ParentPath), descriptor = new byte[8 + staging.Length + folder.Length];
                 CairnFrame.PutU32(descriptor, 0, (uint)staging.Length); Buffer.BlockCopy(staging, 0, descriptor, 4, staging.Length); CairnFrame.PutU32(descriptor, 4 + staging.Length, (uint)folder.Length); Buffer.BlockCopy(folder, 0, descriptor, 8 + staging.Length, folder.Length);
-                ulong bindingSequence = sequence; CairnFrame.Write(serverStream, (byte)6, runBytes, sequence++, descriptor);
+                ulong bindingSequence = sequence; CairnFrame.Write(serverStream, CairnFrame.Staged, runBytes, sequence++, descriptor);
                 long bindingStop = watchdogUntil - Math.Min(250, (watchdogUntil - CairnAtomicGuardian.Now) / 4);
                 CairnFrame.Item bindingAck = ReadBefore(clientReader, bindingStop);
-                if (bindingAck.Kind != 7 || bindingAck.Payload.Length != 8 || CairnFrame.GetU64(bindingAck.Payload, 0) != bindingSequence) return 1;
+                if (bindingAck.Kind != CairnFrame.StagedAck || bindingAck.Payload.Length != 8 || CairnFrame.GetU64(bindingAck.Payload, 0) != bindingSequence) return 1;
                 if (CairnAtomicGuardian.Now >= watchdogUntil) return 1;
                 using (CairnAtomicStreams.OwnerRelay relay = new CairnAtomicStreams.OwnerRelay(serverStream, clientReader, runBytes, sequence,
                     effectiveRunUntil, grace, watchdogUntil, ArmRelay, staged, cancel)) {
@@ -299,12 +299,12 @@ public static class CairnAtomicSession {
                 bool removed = TryRemove(staged, binding);
                 byte[] publication = new byte[14]; publication[0] = CairnStatus.Public(supervised.Flags, supervised.Clean && removed); CairnFrame.PutU64(publication, 1, (ulong)cleanupUntil); CairnFrame.PutU32(publication, 9, supervised.WorkerExit); publication[13] = removed ? (byte)1 : (byte)0;
                 ulong terminalSequence = relay.PublishTerminal(publication);
-                byte[] terminalFrame = CairnFrame.Body((byte)8, runBytes, terminalSequence, publication);
+                byte[] terminalFrame = CairnFrame.Body(CairnFrame.Terminal, runBytes, terminalSequence, publication);
                 CairnFrame.Item acknowledgement = relay.ReadAck(CairnBudget.AckUntil(cleanupUntil, grace));
                 if (CairnAtomicGuardian.Now >= CairnBudget.AckUntil(cleanupUntil, grace)) return 1;
                 byte[] expectedAck = new byte[40]; CairnFrame.PutU64(expectedAck, 0, terminalSequence);
                 using (SHA256 fresh = SHA256.Create()) Buffer.BlockCopy(fresh.ComputeHash(terminalFrame), 0, expectedAck, 8, 32);
-                if (acknowledgement.Kind != 9 || !Constant(acknowledgement.Payload, expectedAck)) return 1;
+                if (acknowledgement.Kind != CairnFrame.TerminalAck || !Constant(acknowledgement.Payload, expectedAck)) return 1;
                 stopped.Set(); return 0;
                 }
                 } finally { if (!supervisorUnconfirmed) TryRemove(staged, binding); }

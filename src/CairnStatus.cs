@@ -8,7 +8,7 @@ public static class CairnStatus
     public const byte SupervisorClean = 1, SupervisorDeadline = 2, SupervisorFault = 4;
     public static byte Public(byte flags, bool confirmed)
     {
-        if (!confirmed || (flags & 1) == 0) return Unconfirmed;
-        return (flags & 2) != 0 ? Deadline : (flags & 4) != 0 ? Fault : Clean;
+        if (!confirmed || (flags & SupervisorClean) == 0) return Unconfirmed;
+        return (flags & SupervisorDeadline) != 0 ? Deadline : (flags & SupervisorFault) != 0 ? Fault : Clean;
     }
 }

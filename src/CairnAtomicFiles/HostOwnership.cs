@@ -64,7 +64,7 @@ public sealed class RequestState {
   public readonly System.Threading.AutoResetEvent Changed = new System.Threading.AutoResetEvent(false);
   public RequestState(long runUntil, bool wholeScript, long initialUntil, long now) { this.runUntil = runUntil; this.wholeScript = wholeScript; if (wholeScript) { current = last = 1; requestUntil = Math.Min(runUntil, initialUntil); } Check(now); }
   long Until { get { return prepared != 0 ? preparedUntil : current == 0 ? runUntil : Math.Min(runUntil, requestUntil); } }
-  void Check(long now) { if (!finished && !(now < Until)) { finished = true; status = cause = 124; Changed.Set(); } }
+  void Check(long now) { if (!finished && !(now < Until)) { finished = true; status = cause = CairnStatus.Deadline; Changed.Set(); } }
   void Arm(ulong id, long until, long now) { if (id == 0 || id <= last || until <= now || until - now > 180000) throw new Exception("request is out of range"); current = last = id; requestUntil = Math.Min(runUntil, until); }
   public void Prepare(byte[] armed, long now) { lock (gate) { Check(now); if (finished || ended || wholeScript || prepared != 0 || armed.Length != 16) throw new Exception("request preparation is invalid"); ulong id = CairnFrame.GetU64(armed, 0); long until = checked((long)CairnFrame.GetU64(armed, 8)); if (id == 0 || id <= last || until < 1 || until > runUntil || until > checked(now + 180000)) throw new Exception("prepared cutoff is invalid"); prepared = id; preparedUntil = until; Check(now); Changed.Set(); } }
   public long Cutoff { get { lock (gate) { return Until; } } }
@@ -205,7 +205,7 @@ public sealed class OwnerRelay : System.IDisposable {
       item = reader.Read();
       if (item.Kind == CairnFrame.Terminal) {
         if (item.Payload.Length != 17) throw new Exception("supervisor terminal is invalid");
-        lock (timing) closing = 1; if (state.Cause == 124) item.Payload[0] |= 2; else if (state.Cause != 0) item.Payload[0] |= 4; outgoing.CompleteAdding(); return item;
+        lock (timing) closing = 1; if (state.Cause == CairnStatus.Deadline) item.Payload[0] |= CairnStatus.SupervisorDeadline; else if (state.Cause != 0) item.Payload[0] |= CairnStatus.SupervisorFault; outgoing.CompleteAdding(); return item;
       }
       if (item.Kind == CairnFrame.Ready && item.Payload.Length == 20 && !ready) { ready = true; Arm(); } else if (item.Kind != CairnFrame.Armed || item.Payload.Length != 16 || !ready) throw new Exception("worker reply is invalid"); lock (writing) CairnFrame.Write(owner, item.Kind, run, Sent++, item.Payload);
     }
