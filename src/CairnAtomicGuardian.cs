@@ -144,7 +144,7 @@ public sealed class CairnAtomicGuardian : IDisposable
     {
         // A run lasts at most 180000 ms and grace lies in 1..10000; both processes check this
         // before anything else.
-        if (started < 0 || runUntil <= started || runUntil - started > 180000 || grace < 1 || grace > 10000) throw new Exception("invalid guardian window");
+        if (started < 0 || runUntil <= started || runUntil - started > CairnBudget.MaxRun || grace < 1 || grace > CairnBudget.MaxGrace) throw new Exception("invalid guardian window");
     }
     /// <summary>
     /// Names come from the last segment of root, so supervisor and watchdog meet on the same events

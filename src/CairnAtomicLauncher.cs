@@ -195,7 +195,7 @@ public static class CairnAtomicSession {
             byte[] runBytes = CairnFrame.RunBytes(run);
             owner = OpenProcess(0x00100000u | 0x00001000u, false, guardianPid);
             if (owner == IntPtr.Zero || Birth(owner) != guardianBirth) return 1;
-            Arm(start + 30000L);
+            Arm(start + CairnBudget.BootstrapMilliseconds);
             Thread watch = new Thread(Watch); watch.IsBackground = true; watch.Start();
             using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", PipeName(run), PipeDirection.InOut, PipeOptions.Asynchronous)) {
                 pipe.Connect(); uint serverPid;
@@ -204,14 +204,14 @@ public static class CairnAtomicSession {
                 CairnFrame.Item record = reader.Read();
                 if (record.Kind != CairnFrame.Budget || record.Payload.Length != 12) return 1;
                 long runUntil = checked((long)CairnFrame.GetU64(record.Payload, 0)); long grace = CairnFrame.GetU32(record.Payload, 8);
-                if (grace < 4L || grace > 10000L || CairnAtomicGuardian.Now >= runUntil) return 1;
+                if (grace < CairnBudget.MinGrace || grace > CairnBudget.MaxGrace || CairnAtomicGuardian.Now >= runUntil) return 1;
                 using (CairnAtomicStreams.WorkerSession relay = new CairnAtomicStreams.WorkerSession(pipe, reader, runBytes, runUntil, run,
                     until => Arm(checked(until + grace)))) {
                 using (CairnAtomicJob job = new CairnAtomicJob()) {
                     string workerCommand = "\"" + WorkerProgram + "\" " + WorkerArguments + " \"" + relay.SourcePath + "\"";
                     CairnAtomicJob.Child worker = job.StartPiped(WorkerProgram, workerCommand, Environment.SystemDirectory, relay.ChildHandles);
                     try {
-                        job.Verify(worker); job.RequireSoleHandle(); relay.RunWorker(worker, owner, start + 30000L);
+                        job.Verify(worker); job.RequireSoleHandle(); relay.RunWorker(worker, owner, start + CairnBudget.BootstrapMilliseconds);
                         bool expired = relay.Cause == CairnStatus.Deadline;
                         long cleanupUntil = CairnBudget.CleanupUntil(CairnAtomicGuardian.Now, runUntil, grace);
                         CairnBudget.RequirePartition(CairnAtomicGuardian.Now, cleanupUntil, grace);
@@ -250,7 +250,7 @@ public static class CairnAtomicSession {
             owner = OpenProcess(0x00100000u | 0x00001000u, false, ownerPid);
             if (owner == IntPtr.Zero) return 1;
             ulong ownerBirth = Birth(owner);
-            Arm(start + 30000L);
+            Arm(start + CairnBudget.BootstrapMilliseconds);
             Thread watchdog = new Thread(Watch); watchdog.IsBackground = true; watchdog.Start();
             byte[] secret = new byte[32]; int read = 0;
             using (Stream input = Console.OpenStandardInput()) while (read < secret.Length) { int step = input.Read(secret, read, secret.Length - read); if (step <= 0) return 1; read += step; }
@@ -273,8 +273,8 @@ public static class CairnAtomicSession {
                 CairnFrame.Item assign = clientReader.Read(); if (assign.Kind != CairnFrame.Budget || assign.Payload.Length != 28) return 1;
                 long runUntil = checked((long)CairnFrame.GetU64(assign.Payload, 0)), ownerLeaseUntil = checked((long)CairnFrame.GetU64(assign.Payload, 8));
                 long requestedGrace = checked((long)CairnFrame.GetU64(assign.Payload, 16)); long grace = CairnFrame.GetU32(assign.Payload, 24);
-                if (runUntil < 1 || ownerLeaseUntil < 1 || requestedGrace < 1 || runUntil > 180000L || grace < 4L || grace > 10000L) return 1;
-                if (requestedGrace > 30000L || requestedGrace > runUntil || requestedGrace > ownerLeaseUntil) return 1;
+                if (runUntil < 1 || ownerLeaseUntil < 1 || requestedGrace < 1 || runUntil > CairnBudget.MaxRun || grace < CairnBudget.MinGrace || grace > CairnBudget.MaxGrace) return 1;
+                if (requestedGrace > CairnBudget.BootstrapMilliseconds || requestedGrace > runUntil || requestedGrace > ownerLeaseUntil) return 1;
                 long ownerUntil = checked(start + ownerLeaseUntil), effectiveRunUntil = Math.Min(checked(start + runUntil), ownerUntil), watchdogUntil = checked(start + requestedGrace), relayUntil = checked(effectiveRunUntil + grace);
                 if (CairnAtomicGuardian.Now >= watchdogUntil) return 1;
                 byte[] timers = new byte[40]; CairnFrame.PutU64(timers, 0, (ulong)start); CairnFrame.PutU64(timers, 8, (ulong)ownerUntil); CairnFrame.PutU64(timers, 16, (ulong)effectiveRunUntil); CairnFrame.PutU64(timers, 24, (ulong)watchdogUntil); CairnFrame.PutU64(timers, 32, (ulong)relayUntil);

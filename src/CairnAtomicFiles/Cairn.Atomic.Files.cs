@@ -109,7 +109,7 @@ namespace CairnAtomicFiles {
             if (GetDriveTypeW(path.Substring(0, 3)) != 3) throw new IOException("directory is not on a fixed local volume");
         }
         internal static SafeFileHandle OpenRoot(string path) {
-            SafeFileHandle validated = CreateFileW(path, InspectAccess, 0x00000001 | 0x00000002 | 0x00000004, IntPtr.Zero, 3, 0x02000000 | 0x00200000, IntPtr.Zero);
+            SafeFileHandle validated = CreateFileW(path, InspectAccess, FileShareAll, IntPtr.Zero, 3, 0x02000000 | 0x00200000, IntPtr.Zero);
             if (validated.IsInvalid) { int error = Marshal.GetLastWin32Error(); validated.Dispose(); throw new System.ComponentModel.Win32Exception(error); }
             return validated;
         }

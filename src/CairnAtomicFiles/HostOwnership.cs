@@ -41,7 +41,7 @@ public sealed class StagedRun : System.IDisposable {
   internal void StageSource(byte[] source, Action<FileStream, byte[]> write) {
     if (source == null) throw new ArgumentNullException("source");
     Check(Binding); bool created;
-    using (var create = Native.OpenNode(lease.LeafHandle, "worker.ps1", 0x120183u, 2u, false, out created)) {
+    using (var create = Native.OpenNode(lease.LeafHandle, "worker.ps1", 0x120183u, Native.CreateNewDisposition, false, out created)) {
       if (!created) throw new IOException("source was not created exclusively");
       sourceIdentity = Native.Identity(create);
       using (var stream = new FileStream(create, FileAccess.Write)) { write(stream, source); stream.Flush(true); }
@@ -49,7 +49,7 @@ public sealed class StagedRun : System.IDisposable {
     Check(Binding);
   }
   // 0x410u: directory or reparse point attributes.
-  public void Check(RunBinding expected) { if (disposed) throw new ObjectDisposedException("StagedRun"); if (Binding == null || !Binding.Matches(expected)) throw new IOException("staging binding mismatch or unreadable"); lease.Check(); if (sourceIdentity != null) { try { bool ignored; using (var source = Native.OpenNode(lease.LeafHandle, "worker.ps1", 0x120081u, 1u, false, out ignored)) { if (Binding.SourceRemovedByCleanup || (Native.Attributes(source) & 0x410u) != 0 || !sourceIdentity.Matches(Native.Identity(source))) throw new IOException("staged source identity changed"); } } catch (Win32Exception error) { if (!Binding.SourceRemovedByCleanup || error.NativeErrorCode != 2) throw; }}}
+  public void Check(RunBinding expected) { if (disposed) throw new ObjectDisposedException("StagedRun"); if (Binding == null || !Binding.Matches(expected)) throw new IOException("staging binding mismatch or unreadable"); lease.Check(); if (sourceIdentity != null) { try { bool ignored; using (var source = Native.OpenNode(lease.LeafHandle, "worker.ps1", Native.InspectAccess, Native.OpenExistingDisposition, false, out ignored)) { if (Binding.SourceRemovedByCleanup || (Native.Attributes(source) & 0x410u) != 0 || !sourceIdentity.Matches(Native.Identity(source))) throw new IOException("staged source identity changed"); } } catch (Win32Exception error) { if (!Binding.SourceRemovedByCleanup || error.NativeErrorCode != 2) throw; }}}
   public void Remove(RunBinding expected) { Check(expected); lease.RemoveWithSource(sourceIdentity, delegate { Binding.SourceRemovedByCleanup = true; }); Dispose(); }
   public void Dispose() { if (disposed) return; disposed = true; if (lease != null) lease.Dispose(); if (cancel != null) cancel.Dispose(); if (shutdown != null) shutdown.Dispose(); }
 }
@@ -65,8 +65,8 @@ public sealed class RequestState {
   public RequestState(long runUntil, bool wholeScript, long initialUntil, long now) { this.runUntil = runUntil; this.wholeScript = wholeScript; if (wholeScript) { current = last = 1; requestUntil = Math.Min(runUntil, initialUntil); } Check(now); }
   long Until { get { return prepared != 0 ? preparedUntil : current == 0 ? runUntil : Math.Min(runUntil, requestUntil); } }
   void Check(long now) { if (!finished && !(now < Until)) { finished = true; status = cause = CairnStatus.Deadline; Changed.Set(); } }
-  void Arm(ulong id, long until, long now) { if (id == 0 || id <= last || until <= now || until - now > 180000) throw new Exception("request is out of range"); current = last = id; requestUntil = Math.Min(runUntil, until); }
-  public void Prepare(byte[] armed, long now) { lock (gate) { Check(now); if (finished || ended || wholeScript || prepared != 0 || armed.Length != 16) throw new Exception("request preparation is invalid"); ulong id = CairnFrame.GetU64(armed, 0); long until = checked((long)CairnFrame.GetU64(armed, 8)); if (id == 0 || id <= last || until < 1 || until > runUntil || until > checked(now + 180000)) throw new Exception("prepared cutoff is invalid"); prepared = id; preparedUntil = until; Check(now); Changed.Set(); } }
+  void Arm(ulong id, long until, long now) { if (id == 0 || id <= last || until <= now || until - now > CairnBudget.MaxRun) throw new Exception("request is out of range"); current = last = id; requestUntil = Math.Min(runUntil, until); }
+  public void Prepare(byte[] armed, long now) { lock (gate) { Check(now); if (finished || ended || wholeScript || prepared != 0 || armed.Length != 16) throw new Exception("request preparation is invalid"); ulong id = CairnFrame.GetU64(armed, 0); long until = checked((long)CairnFrame.GetU64(armed, 8)); if (id == 0 || id <= last || until < 1 || until > runUntil || until > checked(now + CairnBudget.MaxRun)) throw new Exception("prepared cutoff is invalid"); prepared = id; preparedUntil = until; Check(now); Changed.Set(); } }
   public long Cutoff { get { lock (gate) { return Until; } } }
   public bool Done(long now) { lock (gate) { Check(now); return finished; } }
   public uint Status { get { lock (gate) { return status; } } }
@@ -80,7 +80,7 @@ public sealed class RequestState {
       if (kind == CairnFrame.Request || kind == CairnFrame.Next) {
         if (wholeScript || payload.Length < offset + RequestHeaderBytes || payload.Length > 1048546) throw new Exception("request payload is invalid");
         if (kind == CairnFrame.Next ? current == 0 || CairnFrame.GetU64(payload, 0) != current : current != 0) throw new Exception(kind == CairnFrame.Next ? "completion does not match request" : "request is already outstanding");
-        uint budget = CairnFrame.GetU32(payload, offset + 8); if (budget == 0 || budget > 180000) throw new Exception("request budget is out of range");
+        uint budget = CairnFrame.GetU32(payload, offset + 8); if (budget == 0 || budget > CairnBudget.MaxRun) throw new Exception("request budget is out of range");
         var input = new byte[payload.Length - offset - RequestHeaderBytes]; Buffer.BlockCopy(payload, offset + RequestHeaderBytes, input, 0, input.Length);
         ulong id = CairnFrame.GetU64(payload, offset); if (prepared != 0 && (prepared != id || preparedUntil > checked(now + budget))) throw new Exception("prepared request does not match");
         Arm(id, prepared != 0 ? preparedUntil : checked(now + budget), now); prepared = 0; Changed.Set();
@@ -151,7 +151,7 @@ public sealed class OwnerRelay : System.IDisposable {
     long deadline = Math.Min(bootstrapUntil, runUntil), now = CairnAtomicGuardian.Now; arm(checked(deadline + grace));
     var item = CairnAtomicSession.ReadBefore(reader, deadline - Math.Min(250L, Math.Max(0L, deadline - now) / 4)); now = CairnAtomicGuardian.Now; if (now >= deadline) throw new Exception("launch deadline expired");
     if (item.Kind != CairnFrame.Launch || item.Payload.Length < 5 || item.Payload[0] > 1) throw new Exception("launch payload is invalid");
-    uint initial = CairnFrame.GetU32(item.Payload, 1); bool wholeScript = item.Payload[0] == 1; if (wholeScript ? initial < 1 || initial > 180000 : initial != 0) throw new Exception("launch budget is invalid");
+    uint initial = CairnFrame.GetU32(item.Payload, 1); bool wholeScript = item.Payload[0] == 1; if (wholeScript ? initial < 1 || initial > CairnBudget.MaxRun : initial != 0) throw new Exception("launch budget is invalid");
     now = CairnAtomicGuardian.Now; long initialUntil = wholeScript ? Math.Min(runUntil, checked(now + initial)) : runUntil;
     state = new RequestState(runUntil, wholeScript, initialUntil, now); Arm();
     // Strict decoding rejects a script that is not valid UTF-8.
