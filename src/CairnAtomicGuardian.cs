@@ -194,22 +194,22 @@ public sealed class CairnAtomicGuardian : IDisposable
             // Arguments follow Main's order: root, parent pid, parent creation time, started,
             // runUntil, grace.
             string command = '"' + executable + "\" \"" + root + new string('\\', root.Length - root.TrimEnd('\\').Length) + "\" " + parent + " " + Birth(GetCurrentProcess()) + " " + started + " " + runUntil + " " + grace;
-            Startup line = new Startup(); line.Size = Marshal.SizeOf(typeof(Startup));
+            Startup startup = new Startup(); startup.Size = Marshal.SizeOf(typeof(Startup));
             Child child;
             // All three inherited stdio handles are intentionally unbound.
-            if (!CreateProcessW(executable, new StringBuilder(command), IntPtr.Zero, IntPtr.Zero, false, 0x00000008, IntPtr.Zero, root, ref line, out child))
+            if (!CreateProcessW(executable, new StringBuilder(command), IntPtr.Zero, IntPtr.Zero, false, 0x00000008, IntPtr.Zero, root, ref startup, out child))
                 throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "CreateProcess guardian");
             guardian = child.Process; Pid = checked((int)child.Pid);
             // Only the process handle is kept; the thread handle is closed at once.
             CloseHandle(child.Thread);
             // 0x102 is the wait timeout, meaning the watchdog is still running; any other value
             // makes the next loop check fail.
-            uint gate = WaitForSingleObject(guardian, 0);
+            uint signaled = WaitForSingleObject(guardian, 0);
             string proof = Path.Combine(root, "armed");
             while (true) {
                 // Fails once the deadline has passed or the watchdog has exited, reporting its
                 // guardian-error text or, if there is none, its exit code.
-                if (Remaining(runUntil) == 0 || gate != 0x102) throw new Exception("guardian not armed: " + (File.Exists(Path.Combine(root, "guardian-error")) ? File.ReadAllText(Path.Combine(root, "guardian-error")) : "no error receipt, exit=" + ExitCode(guardian)));
+                if (Remaining(runUntil) == 0 || signaled != 0x102) throw new Exception("guardian not armed: " + (File.Exists(Path.Combine(root, "guardian-error")) ? File.ReadAllText(Path.Combine(root, "guardian-error")) : "no error receipt, exit=" + ExitCode(guardian)));
                 if (File.Exists(proof)) { try {
                     // The receipt must carry this watchdog's pid, creation time and no-pipes
                     // marker, so an armed file left by any other process is rejected.
@@ -218,7 +218,7 @@ public sealed class CairnAtomicGuardian : IDisposable
                     // other IO error propagates.
                     break; } catch (IOException ex) { if (ex.HResult != unchecked((int)0x80070020)) throw; } }
                 // Sleeps at most 20 ms between polls and returns early if the watchdog exits.
-                gate = WaitForSingleObject(guardian, Math.Min(20u, Remaining(runUntil)));
+                signaled = WaitForSingleObject(guardian, Math.Min(20u, Remaining(runUntil)));
             }
         } catch {
             try {
@@ -237,9 +237,9 @@ public sealed class CairnAtomicGuardian : IDisposable
     {
         // Returns 0 when the worker exits, 1 when the watchdog exits, 2 when cancel is set, or
         // 0x102 at RunUntil; any other result throws.
-        uint gate = WaitForMultipleObjects(3, new IntPtr[] { worker, guardian, cancel.SafeWaitHandle.DangerousGetHandle() }, false, Remaining(RunUntil));
-        if (gate > 2 && gate != 0x102) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "worker wait");
-        return gate;
+        uint signaled = WaitForMultipleObjects(3, new IntPtr[] { worker, guardian, cancel.SafeWaitHandle.DangerousGetHandle() }, false, Remaining(RunUntil));
+        if (signaled > 2 && signaled != 0x102) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "worker wait");
+        return signaled;
     }
     public long BeginCleanup()
     {
@@ -273,13 +273,13 @@ public sealed class CairnAtomicGuardian : IDisposable
                 File.Move(Path.Combine(root, "armed.tmp"), Path.Combine(root, "armed"));
                 // 0 means the parent exited by itself, 1 means shutdown was set, and a timeout
                 // means the run deadline passed.
-                uint gate = WaitForMultipleObjects(2, new IntPtr[] { parent, shut.SafeWaitHandle.DangerousGetHandle() }, false, Remaining(runUntil));
-                if (gate != 0) {
+                uint signaled = WaitForMultipleObjects(2, new IntPtr[] { parent, shut.SafeWaitHandle.DangerousGetHandle() }, false, Remaining(runUntil));
+                if (signaled != 0) {
                     deadline = CleanupUntil(Now, runUntil, grace);
-                    if (gate != 1 && gate != 0x102) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "guardian wait");
+                    if (signaled != 1 && signaled != 0x102) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error(), "guardian wait");
                     // On shutdown the supervisor's published cutoff is used, but never later than
                     // the watchdog's own; on timeout the watchdog's own cutoff is used.
-                    long supplied = gate == 1 ? Math.Min(deadline, ValidateCutoff(long.Parse(File.ReadAllText(Path.Combine(root, "cleanup-until")), CultureInfo.InvariantCulture), started, runUntil, grace)) : deadline;
+                    long supplied = signaled == 1 ? Math.Min(deadline, ValidateCutoff(long.Parse(File.ReadAllText(Path.Combine(root, "cleanup-until")), CultureInfo.InvariantCulture), started, runUntil, grace)) : deadline;
                     deadline = supplied; canceled.Set();
                     // The parent has until KillAt to exit by itself, is terminated after that, and
                     // must be gone by the cutoff.

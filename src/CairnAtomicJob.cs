@@ -87,29 +87,29 @@ public sealed class CairnAtomicJob:IDisposable{
   }
   static IntPtr OpenNull(bool write){Security security=new Security();security.Length=Marshal.SizeOf(typeof(Security));security.Inherit=true;IntPtr handle=CreateFileW("NUL",write?0x40000000u:0x80000000u,3,ref security,3,0x00000080,IntPtr.Zero);Check(handle!=new IntPtr(-1),"open NUL");return handle;}
   static Child Spawn(string executable,string command,string directory,IntPtr memberJob,bool suspended,IntPtr[] inherited=null){
-    IntPtr[] created=inherited??new IntPtr[3];if(created.Length!=3)throw new ArgumentException("exactly three stdio handles are required");
-    IntPtr bytes=IntPtr.Zero,list=IntPtr.Zero,policy=IntPtr.Zero,job=IntPtr.Zero;bool initialized=false;Child child=new Child();
+    IntPtr[] stdio=inherited??new IntPtr[3];if(stdio.Length!=3)throw new ArgumentException("exactly three stdio handles are required");
+    IntPtr bytes=IntPtr.Zero,list=IntPtr.Zero,handleList=IntPtr.Zero,job=IntPtr.Zero;bool initialized=false;Child child=new Child();
     try{
-      if(inherited==null)for(int at=0;at<3;at++)created[at]=OpenNull(at!=0);
+      if(inherited==null)for(int at=0;at<3;at++)stdio[at]=OpenNull(at!=0);
       int attributes=memberJob==IntPtr.Zero?1:2;
       InitializeProcThreadAttributeList(IntPtr.Zero,attributes,0,ref bytes);if(bytes==IntPtr.Zero||Marshal.GetLastWin32Error()!=122)throw new Exception("attribute size unavailable");
       list=Marshal.AllocHGlobal(bytes);Check(InitializeProcThreadAttributeList(list,attributes,0,ref bytes),"InitializeProcThreadAttributeList");initialized=true;
-      policy=Marshal.AllocHGlobal(3*IntPtr.Size);
-      for(int at=0;at<3;at++)Marshal.WriteIntPtr(policy,at*IntPtr.Size,created[at]);
-      Check(UpdateProcThreadAttribute(list,0,new IntPtr(0x00020002),policy,new IntPtr(3*IntPtr.Size),IntPtr.Zero,IntPtr.Zero),"UpdateProcThreadAttribute HANDLE_LIST");
+      handleList=Marshal.AllocHGlobal(3*IntPtr.Size);
+      for(int at=0;at<3;at++)Marshal.WriteIntPtr(handleList,at*IntPtr.Size,stdio[at]);
+      Check(UpdateProcThreadAttribute(list,0,new IntPtr(0x00020002),handleList,new IntPtr(3*IntPtr.Size),IntPtr.Zero,IntPtr.Zero),"UpdateProcThreadAttribute HANDLE_LIST");
       if(memberJob!=IntPtr.Zero){
         job=Marshal.AllocHGlobal(IntPtr.Size);Marshal.WriteIntPtr(job,memberJob);
         Check(UpdateProcThreadAttribute(list,0,new IntPtr(0x0002000d),job,new IntPtr(IntPtr.Size),IntPtr.Zero,IntPtr.Zero),"UpdateProcThreadAttribute JOB_LIST");
       }
       ExtendedStartup startup=new ExtendedStartup();startup.Startup.Size=Marshal.SizeOf(typeof(ExtendedStartup));startup.Attributes=list;startup.Startup.Flags=0x00000100;
-      startup.Startup.Input=created[0];startup.Startup.Output=created[1];startup.Startup.Error=created[2];
+      startup.Startup.Input=stdio[0];startup.Startup.Output=stdio[1];startup.Startup.Error=stdio[2];
       Check(CreateProcessW(executable,new StringBuilder(command),IntPtr.Zero,IntPtr.Zero,true,0x08080000|(suspended?4u:0u),IntPtr.Zero,directory,ref startup,out child),"CreateProcessW");
       return child;
     }finally{
       if(initialized)DeleteProcThreadAttributeList(list);
-      if(inherited==null)foreach(IntPtr handle in created)if(handle!=IntPtr.Zero)CloseHandle(handle);
+      if(inherited==null)foreach(IntPtr handle in stdio)if(handle!=IntPtr.Zero)CloseHandle(handle);
       if(job!=IntPtr.Zero)Marshal.FreeHGlobal(job);
-      if(policy!=IntPtr.Zero)Marshal.FreeHGlobal(policy);if(list!=IntPtr.Zero)Marshal.FreeHGlobal(list);
+      if(handleList!=IntPtr.Zero)Marshal.FreeHGlobal(handleList);if(list!=IntPtr.Zero)Marshal.FreeHGlobal(list);
     }
   }
   public static Child Launch(string executable,string command,string directory){return Spawn(executable,command,directory,IntPtr.Zero,false,null);}
@@ -120,7 +120,7 @@ public sealed class CairnAtomicJob:IDisposable{
   }
   public Child Start(string executable,string command,string directory){return Spawn(executable,command,directory,job,true,null);}
   public Child StartPiped(string executable,string command,string directory,IntPtr[] endpoints){return Spawn(executable,command,directory,job,true,endpoints);}
-  public void RequireSoleHandle(){byte[] name=new byte[56];int status=NtQueryObject(job,0,name,name.Length,IntPtr.Zero);if(status!=0)throw new Exception("job handle count unavailable ("+status+")");uint total=BitConverter.ToUInt32(name,8);if(total!=1)throw new Exception("job has "+total+" handles");}
+  public void RequireSoleHandle(){byte[] information=new byte[56];int status=NtQueryObject(job,0,information,information.Length,IntPtr.Zero);if(status!=0)throw new Exception("job handle count unavailable ("+status+")");uint total=BitConverter.ToUInt32(information,8);if(total!=1)throw new Exception("job has "+total+" handles");}
   public void Verify(Child child){bool member;Check(IsProcessInJob(child.Process,job,out member),"IsProcessInJob");if(!member)throw new Exception("worker outside private job");}
   public static string Birth(IntPtr process){long creation,exit,kernel,user;Check(GetProcessTimes(process,out creation,out exit,out kernel,out user),"GetProcessTimes");return creation.ToString(CultureInfo.InvariantCulture);}
   public static uint ExitCode(IntPtr process){uint code;Check(GetExitCodeProcess(process,out code),"GetExitCodeProcess");return code;}

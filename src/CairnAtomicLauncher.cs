@@ -49,11 +49,11 @@ public static class CairnAtomicSession {
         TerminateProcess(GetCurrentProcess(), code);
     }
     static void Arm(long until) {
-        long age;
+        long current;
         do {
-            age = Interlocked.Read(ref watchUntil);
-            if (ownerLost && until > age) return;
-        } while (Interlocked.CompareExchange(ref watchUntil, until, age) != age);
+            current = Interlocked.Read(ref watchUntil);
+            if (ownerLost && until > current) return;
+        } while (Interlocked.CompareExchange(ref watchUntil, until, current) != current);
         changed.Set();
     }
     static void Watch() {
@@ -172,12 +172,12 @@ public static class CairnAtomicSession {
             } finally {
                 Interlocked.Exchange(ref softUntil, long.MaxValue);
                 lock (supervisorLock) runningSupervisor = IntPtr.Zero;
-                bool stopped = WaitForSingleObject(supervisor.Process, 0) == 0;
-                if (!stopped) {
+                bool exited = WaitForSingleObject(supervisor.Process, 0) == 0;
+                if (!exited) {
                     TerminateProcess(supervisor.Process, 1);
-                    stopped = WaitForSingleObject(supervisor.Process, CairnAtomicGuardian.RemainingAt(maxCleanupUntil, CairnAtomicGuardian.Now)) == 0;
+                    exited = WaitForSingleObject(supervisor.Process, CairnAtomicGuardian.RemainingAt(maxCleanupUntil, CairnAtomicGuardian.Now)) == 0;
                 }
-                CloseHandle(supervisor.Process); if (!stopped) supervisorUnconfirmed = true;
+                CloseHandle(supervisor.Process); if (!exited) supervisorUnconfirmed = true;
             }
         }
     }
@@ -260,16 +260,16 @@ public static class CairnAtomicSession {
             using (NamedPipeServerStream serverStream = FirstInstance("cairn-atomic-" + run + "-owner", security, true)) {
                 serverStream.WaitForConnection(); uint clientPid; if (!GetNamedPipeClientProcessId(serverStream.SafePipeHandle.DangerousGetHandle(), out clientPid) || clientPid != ownerPid) return 1;
                 uint guardianPid = (uint)Process.GetCurrentProcess().Id; ulong guardianBirth = Birth(GetCurrentProcess());
-                byte[] origins = new byte[32]; using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(origins);
-                byte[] dialogue = new byte[64]; CairnFrame.PutU32(dialogue, 0, guardianPid); CairnFrame.PutU64(dialogue, 4, guardianBirth); CairnFrame.PutU32(dialogue, 12, (uint)ownerPid);
-                CairnFrame.PutU64(dialogue, 16, ownerBirth); CairnFrame.PutU64(dialogue, 24, (ulong)start); Buffer.BlockCopy(origins, 0, dialogue, 32, 32);
-                ulong sequence = 1; CairnFrame.Write(serverStream, CairnFrame.ServerHello, runBytes, sequence++, dialogue);
+                byte[] serverChallenge = new byte[32]; using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(serverChallenge);
+                byte[] hello = new byte[64]; CairnFrame.PutU32(hello, 0, guardianPid); CairnFrame.PutU64(hello, 4, guardianBirth); CairnFrame.PutU32(hello, 12, (uint)ownerPid);
+                CairnFrame.PutU64(hello, 16, ownerBirth); CairnFrame.PutU64(hello, 24, (ulong)start); Buffer.BlockCopy(serverChallenge, 0, hello, 32, 32);
+                ulong sequence = 1; CairnFrame.Write(serverStream, CairnFrame.ServerHello, runBytes, sequence++, hello);
                 CairnFrame.Reader clientReader = new CairnFrame.Reader(serverStream, runBytes); CairnFrame.Item clientHello = clientReader.Read();
                 if (clientHello.Kind != CairnFrame.ClientProof || clientHello.Payload.Length != 64) return 1;
-                byte[] serverOrigin = new byte[32], clientOrigin = new byte[32]; Buffer.BlockCopy(clientHello.Payload, 0, serverOrigin, 0, 32); Buffer.BlockCopy(clientHello.Payload, 32, clientOrigin, 0, 32);
-                if (!Constant(Proof("client", secret, run, (uint)ownerPid, ownerBirth, guardianPid, guardianBirth, (ulong)start, origins, serverOrigin), clientOrigin)) return 1;
+                byte[] clientChallenge = new byte[32], clientProof = new byte[32]; Buffer.BlockCopy(clientHello.Payload, 0, clientChallenge, 0, 32); Buffer.BlockCopy(clientHello.Payload, 32, clientProof, 0, 32);
+                if (!Constant(Proof("client", secret, run, (uint)ownerPid, ownerBirth, guardianPid, guardianBirth, (ulong)start, serverChallenge, clientChallenge), clientProof)) return 1;
                 if (WaitForMultipleObjects(1, new IntPtr[] { owner }, false, 0) != 258u) return 1;
-                CairnFrame.Write(serverStream, CairnFrame.ServerProof, runBytes, sequence++, Proof("server", secret, run, (uint)ownerPid, ownerBirth, guardianPid, guardianBirth, (ulong)start, origins, serverOrigin));
+                CairnFrame.Write(serverStream, CairnFrame.ServerProof, runBytes, sequence++, Proof("server", secret, run, (uint)ownerPid, ownerBirth, guardianPid, guardianBirth, (ulong)start, serverChallenge, clientChallenge));
                 CairnFrame.Item assign = clientReader.Read(); if (assign.Kind != CairnFrame.Budget || assign.Payload.Length != 28) return 1;
                 long runUntil = checked((long)CairnFrame.GetU64(assign.Payload, 0)), ownerLeaseUntil = checked((long)CairnFrame.GetU64(assign.Payload, 8));
                 long requestedGrace = checked((long)CairnFrame.GetU64(assign.Payload, 16)); long grace = CairnFrame.GetU32(assign.Payload, 24);
@@ -303,7 +303,7 @@ public static class CairnAtomicSession {
                 CairnFrame.Item acknowledgement = relay.ReadAck(CairnBudget.AckUntil(cleanupUntil, grace));
                 if (CairnAtomicGuardian.Now >= CairnBudget.AckUntil(cleanupUntil, grace)) return 1;
                 byte[] expectedAck = new byte[40]; CairnFrame.PutU64(expectedAck, 0, terminalSequence);
-                using (SHA256 fresh = SHA256.Create()) Buffer.BlockCopy(fresh.ComputeHash(terminalFrame), 0, expectedAck, 8, 32);
+                using (SHA256 hash = SHA256.Create()) Buffer.BlockCopy(hash.ComputeHash(terminalFrame), 0, expectedAck, 8, 32);
                 if (acknowledgement.Kind != CairnFrame.TerminalAck || !Constant(acknowledgement.Payload, expectedAck)) return 1;
                 stopped.Set(); return 0;
                 }

@@ -80,10 +80,10 @@ namespace CairnAtomicFiles {
         internal void RemoveWithSource(FileIdentity sourceIdentity, Action sourceRemoved) {
             Check(); if (!LeafCreated) throw new IOException("run directory was not created by this lease");
             SafeFileHandle parent = handles[handles.Count - 2];
-            string leaf = names[names.Count - 1]; bool absent;
+            string leaf = names[names.Count - 1]; bool ignored;
             using (SafeFileHandle staged = Native.OpenNode(parent, leaf,
                 Native.InspectAccess | Native.DeleteAccess,
-                Native.OpenExistingDisposition, true, out absent)) {
+                Native.OpenExistingDisposition, true, out ignored)) {
                 if (!Identity.Matches(Native.Identity(staged))) throw new IOException("removal identity changed");
                 Native.RemoveChildren(staged, 0, sourceIdentity, sourceRemoved); Check(); Native.Delete(staged); handles[handles.Count - 1].Dispose();
             }
@@ -96,7 +96,7 @@ namespace CairnAtomicFiles {
         private static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid folder, uint flags, IntPtr token, out IntPtr path);
         internal static string KnownFolder() {
             IntPtr pointer; Guid localAppData = new Guid("F1B32785-6FBA-4FCF-9D55-7B8E7F157091");
-            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) { int reserved = SHGetKnownFolderPath(localAppData, 0, identity.Token, out pointer); if (reserved != 0) Marshal.ThrowExceptionForHR(reserved); }
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) { int result = SHGetKnownFolderPath(localAppData, 0, identity.Token, out pointer); if (result != 0) Marshal.ThrowExceptionForHR(result); }
             try { return Marshal.PtrToStringUni(pointer); } finally { Marshal.FreeCoTaskMem(pointer); }
         }
         internal static void RequireName(string name) {
@@ -109,12 +109,12 @@ namespace CairnAtomicFiles {
             if (GetDriveTypeW(path.Substring(0, 3)) != 3) throw new IOException("directory is not on a fixed local volume");
         }
         internal static SafeFileHandle OpenRoot(string path) {
-            SafeFileHandle validated = CreateFileW(path, InspectAccess, FileShareAll, IntPtr.Zero, 3, 0x02000000 | 0x00200000, IntPtr.Zero);
-            if (validated.IsInvalid) { int error = Marshal.GetLastWin32Error(); validated.Dispose(); throw new System.ComponentModel.Win32Exception(error); }
-            return validated;
+            SafeFileHandle handle = CreateFileW(path, InspectAccess, FileShareAll, IntPtr.Zero, 3, 0x02000000 | 0x00200000, IntPtr.Zero);
+            if (handle.IsInvalid) { int error = Marshal.GetLastWin32Error(); handle.Dispose(); throw new System.ComponentModel.Win32Exception(error); }
+            return handle;
         }
         internal static SafeFileHandle OpenRelative(SafeFileHandle parent, string name, bool create) {
-            bool reserved; return OpenRelative(parent, name, create, out reserved);
+            bool ignored; return OpenRelative(parent, name, create, out ignored);
         }
 
         internal static SafeFileHandle OpenRelative(SafeFileHandle parent, string name, bool create, out bool created) {
@@ -133,8 +133,8 @@ namespace CairnAtomicFiles {
                 ObjectAttributes objectAttributes = new ObjectAttributes { Length = Marshal.SizeOf(typeof(ObjectAttributes)), Root = parent.DangerousGetHandle(), Name = attributes, Attributes = CaseInsensitive };
                 if (create) { pinned = GCHandle.Alloc(security, GCHandleType.Pinned); objectAttributes.Security = pinned.AddrOfPinnedObject(); }
                 SafeFileHandle child; IoStatus status;
-                int inherited = NtCreateFile(out child, access, ref objectAttributes, out status, IntPtr.Zero, directory ? (uint)0x10 : 0, FileShareAll, disposition, FileOpenReparsePoint | SynchronousNonAlert | (directory ? DirectoryFile : 0), IntPtr.Zero, 0);
-                if (inherited < 0) { if (child != null) child.Dispose(); throw new System.ComponentModel.Win32Exception((int)RtlNtStatusToDosError(inherited), "relative directory open failed: " + name); }
+                int result = NtCreateFile(out child, access, ref objectAttributes, out status, IntPtr.Zero, directory ? (uint)0x10 : 0, FileShareAll, disposition, FileOpenReparsePoint | SynchronousNonAlert | (directory ? DirectoryFile : 0), IntPtr.Zero, 0);
+                if (result < 0) { if (child != null) child.Dispose(); throw new System.ComponentModel.Win32Exception((int)RtlNtStatusToDosError(result), "relative directory open failed: " + name); }
                 created = ((long)status.Information) == FileCreated; return child;
             } finally { if (held) parent.DangerousRelease(); if (pinned.IsAllocated) pinned.Free(); Marshal.FreeHGlobal(attributes); Marshal.FreeHGlobal(buffer); }
         }
@@ -224,17 +224,17 @@ namespace CairnAtomicFiles {
             if (depth > 128) throw new IOException("run directory nesting exceeds removal limit");
             foreach (string name in Children(directory)) {
                 bool sourceSibling = String.Equals(name, "worker.ps1", StringComparison.OrdinalIgnoreCase) && sourceIdentity != null;
-                bool absent;
+                bool ignored;
                 using (SafeFileHandle child = OpenNode(directory, name,
                     InspectAccess | DeleteAccess,
-                    OpenExistingDisposition, false, out absent)) {
+                    OpenExistingDisposition, false, out ignored)) {
                     FileIdentity childIdentity = Identity(child);
                     if (sourceSibling && !sourceIdentity.Matches(childIdentity)) throw new IOException("staged source identity changed");
                     uint attributes = Attributes(child);
                     if ((attributes & (0x00000400 | 0x00000010)) == 0x00000010) RemoveChildren(child, depth + 1, null, null);
                     using (SafeFileHandle exact = OpenNode(directory, name,
                         AttributeAccess,
-                        OpenExistingDisposition, false, out absent))
+                        OpenExistingDisposition, false, out ignored))
                         if (!childIdentity.Matches(Identity(exact))) throw new IOException("child removal identity changed");
                     Delete(child);
                 }
@@ -249,7 +249,7 @@ namespace CairnAtomicFiles {
 
         internal static void RequireAbsent(SafeFileHandle parent, string leaf) {
             try {
-                bool absent; using (OpenNode(parent, leaf, AttributeAccess, OpenExistingDisposition, false, out absent)) { throw new IOException("run directory removal unconfirmed"); }
+                bool ignored; using (OpenNode(parent, leaf, AttributeAccess, OpenExistingDisposition, false, out ignored)) { throw new IOException("run directory removal unconfirmed"); }
             } catch (System.ComponentModel.Win32Exception error) {
                 if (error.NativeErrorCode != 2) throw;
             }

@@ -108,8 +108,8 @@ public sealed class WorkerPipes : System.IDisposable {
   readonly IntPtr[] child = new IntPtr[3], parent = new IntPtr[3]; readonly Thread[] pumps = new Thread[2]; readonly IntPtr[] pumpThreads = new IntPtr[2]; readonly ManualResetEvent[] pumpStarted = new[] { new ManualResetEvent(false), new ManualResetEvent(false) }; FileStream input; volatile bool failed; bool disposed;
   public WorkerPipes() {
     try {
-      var selection = new Security(); selection.Length = Marshal.SizeOf(typeof(Security)); selection.Inherit = true;
-      for (int i = 0; i < 3; i++) { IntPtr read, write; if (!CreatePipe(out read, out write, ref selection, 65536u)) throw new Win32Exception(Marshal.GetLastWin32Error(), "create worker pipe"); child[i] = i == 0 ? read : write; parent[i] = i == 0 ? write : read; if (!SetHandleInformation(parent[i], 1, 0)) throw new Win32Exception(Marshal.GetLastWin32Error(), "exclude parent pipe"); }
+      var security = new Security(); security.Length = Marshal.SizeOf(typeof(Security)); security.Inherit = true;
+      for (int i = 0; i < 3; i++) { IntPtr read, write; if (!CreatePipe(out read, out write, ref security, 65536u)) throw new Win32Exception(Marshal.GetLastWin32Error(), "create worker pipe"); child[i] = i == 0 ? read : write; parent[i] = i == 0 ? write : read; if (!SetHandleInformation(parent[i], 1, 0)) throw new Win32Exception(Marshal.GetLastWin32Error(), "exclude parent pipe"); }
       input = new FileStream(new SafeFileHandle(parent[0], false), FileAccess.Write, 4096);
     } catch { Dispose(); throw; }
   }
