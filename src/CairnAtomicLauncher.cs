@@ -278,7 +278,7 @@ public static class CairnAtomicSession {
                 long ownerUntil = checked(start + ownerLeaseUntil), effectiveRunUntil = Math.Min(checked(start + runUntil), ownerUntil), watchdogUntil = checked(start + requestedGrace), relayUntil = checked(effectiveRunUntil + grace);
                 if (CairnAtomicGuardian.Now >= watchdogUntil) return 1;
                 byte[] timers = new byte[40]; CairnFrame.PutU64(timers, 0, (ulong)start); CairnFrame.PutU64(timers, 8, (ulong)ownerUntil); CairnFrame.PutU64(timers, 16, (ulong)effectiveRunUntil); CairnFrame.PutU64(timers, 24, (ulong)watchdogUntil); CairnFrame.PutU64(timers, 32, (ulong)relayUntil);
-                CairnFrame.Write(serverStream, CairnFrame.BudgetBound, runBytes, sequence++, timers); Arm(watchdogUntil); System.Threading.Interlocked.Exchange(ref runUntilShared, effectiveRunUntil); System.Threading.Interlocked.Exchange(ref graceShared, grace); cleanupOnOwnerLoss = true;
+                CairnFrame.Write(serverStream, CairnFrame.BudgetBound, runBytes, sequence++, timers); Arm(watchdogUntil); Interlocked.Exchange(ref runUntilShared, effectiveRunUntil); Interlocked.Exchange(ref graceShared, grace); cleanupOnOwnerLoss = true;
                 using (CairnAtomicFiles.StagedRun staged = CairnAtomicFiles.StagedRun.Begin(run, sequence)) {
                 CairnAtomicFiles.RunBinding binding = staged.Binding;
                 try {

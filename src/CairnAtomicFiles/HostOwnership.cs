@@ -11,7 +11,7 @@ using System.Threading;
 using Microsoft.Win32.SafeHandles;
 
 namespace CairnAtomicFiles {
-public sealed class StagedRun : System.IDisposable {
+public sealed class StagedRun : IDisposable {
   readonly DirectoryLease lease;
   readonly EventWaitHandle shutdown, cancel;
   FileIdentity sourceIdentity;
@@ -61,7 +61,7 @@ public sealed class RequestState {
   const int RequestHeaderBytes = 12;
   readonly long runUntil; readonly bool wholeScript; readonly object gate = new object();
   ulong current, last, prepared; long requestUntil, preparedUntil; bool ended, finished; uint status, cause;
-  public readonly System.Threading.AutoResetEvent Changed = new System.Threading.AutoResetEvent(false);
+  public readonly AutoResetEvent Changed = new AutoResetEvent(false);
   public RequestState(long runUntil, bool wholeScript, long initialUntil, long now) { this.runUntil = runUntil; this.wholeScript = wholeScript; if (wholeScript) { current = last = 1; requestUntil = Math.Min(runUntil, initialUntil); } Check(now); }
   long Until { get { return prepared != 0 ? preparedUntil : current == 0 ? runUntil : Math.Min(runUntil, requestUntil); } }
   void Check(long now) { if (!finished && !(now < Until)) { finished = true; status = cause = CairnStatus.Deadline; Changed.Set(); } }
@@ -94,10 +94,9 @@ public sealed class RequestState {
   }
 }
 
-public sealed class WorkerPipes : System.IDisposable {
-  // CreatePipe and SetHandleInformation are Win32 API names/semantics.  Every
-  // handle selected for inheritance is the pipe child end; parent ends are not
-  // inheritable.
+public sealed class WorkerPipes : IDisposable {
+  // Every handle selected for inheritance is the pipe child end; parent ends
+  // are not inheritable.
   [StructLayout(LayoutKind.Sequential)] struct Security { public int Length; public IntPtr Descriptor; [MarshalAs(UnmanagedType.Bool)] public bool Inherit; }
   [DllImport("kernel32.dll", SetLastError=true)] static extern bool CreatePipe(out IntPtr read, out IntPtr write, ref Security security, uint size);
   [DllImport("kernel32.dll", SetLastError=true)] static extern bool SetHandleInformation(IntPtr handle, uint mask, uint flags);
@@ -131,8 +130,7 @@ public sealed class WorkerPipes : System.IDisposable {
   public bool Drain(long until) { foreach (var pump in pumps) if (pump != null && !pump.Join((int)CairnAtomicGuardian.RemainingAt(until, CairnAtomicGuardian.Now))) return false; return !failed; }
   public void Dispose() { if (disposed) return; disposed = true; ReleaseChildEnds(); for (int i = 0; i < 2; i++) if (pumps[i] != null && pumpStarted[i].WaitOne(0) && pumpThreads[i] != IntPtr.Zero){ CancelSynchronousIo(pumpThreads[i]); CairnAtomicJob.CloseHandle(pumpThreads[i]); pumpThreads[i] = IntPtr.Zero; } for (int i = 0; i < 3; i++) if (parent[i] != IntPtr.Zero) { CairnAtomicJob.CloseHandle(parent[i]); parent[i] = IntPtr.Zero; } }
 }
-public sealed class OwnerRelay : System.IDisposable {
-  // GetFileType and CompareObjectHandles are Win32 API names/semantics.
+public sealed class OwnerRelay : IDisposable {
   static bool outputsClosed;
   [DllImport("kernel32.dll", SetLastError=true)] static extern IntPtr GetStdHandle(int handle);
   [DllImport("kernel32.dll", SetLastError=true)] static extern bool SetStdHandle(int handle, IntPtr value);
@@ -146,7 +144,7 @@ public sealed class OwnerRelay : System.IDisposable {
   public ulong Sent;
   void Arm() { lock (timing) { if (closing == 0) arm(checked(Math.Min(ready ? long.MaxValue : bootstrapUntil, state.Cutoff) + grace)); } }
   void Stop() { lock (timing) { if (disposed) return; state.Cancel(CairnAtomicGuardian.Now); try { cancel.Set(); } catch (ObjectDisposedException) { return; } if (closing == 0) { closing = 1; arm(checked(Math.Min(state.Cutoff, CairnAtomicGuardian.Now) + grace)); } } }
-  public OwnerRelay(Stream owner, CairnFrame.Reader reader, byte[] run, ulong sent, long runUntil, long grace, long bootstrapUntil, Action<long> arm, CairnAtomicFiles.StagedRun staged, System.Threading.EventWaitHandle cancel) {
+  public OwnerRelay(Stream owner, CairnFrame.Reader reader, byte[] run, ulong sent, long runUntil, long grace, long bootstrapUntil, Action<long> arm, CairnAtomicFiles.StagedRun staged, EventWaitHandle cancel) {
     this.owner = owner; this.reader = reader; this.run = run; Sent = sent; this.runUntil = runUntil; this.grace = grace; this.bootstrapUntil = bootstrapUntil; this.arm = arm; this.cancel = cancel;
     long deadline = Math.Min(bootstrapUntil, runUntil), now = CairnAtomicGuardian.Now; arm(checked(deadline + grace));
     var item = CairnAtomicSession.ReadBefore(reader, deadline - Math.Min(250L, Math.Max(0L, deadline - now) / 4)); now = CairnAtomicGuardian.Now; if (now >= deadline) throw new Exception("launch deadline expired");
@@ -216,8 +214,7 @@ public sealed class OwnerRelay : System.IDisposable {
   public CairnFrame.Item ReadAck(long until) { if (!acknowledged.WaitOne((int)CairnAtomicGuardian.RemainingAt(until, CairnAtomicGuardian.Now)) || acknowledgement == null) throw new Exception("terminal acknowledgement is missing"); return acknowledgement; }
   public void Dispose() { disposed = true; outgoing.CompleteAdding(); }
 }
-public sealed class WorkerSession : System.IDisposable {
-  // WaitForMultipleObjects is a Win32 API name/semantics.
+public sealed class WorkerSession : IDisposable {
   [DllImport("kernel32.dll", SetLastError=true)] static extern uint WaitForMultipleObjects(uint count, IntPtr[] handles, bool all, uint milliseconds);
   readonly Stream guardian; readonly CairnFrame.Reader reader; readonly byte[] run; readonly Action<long> arm; readonly RequestState state; readonly WorkerPipes pipes; readonly EventWaitHandle cancel; readonly object writing = new object(); ulong sent = 1;
   public string SourcePath { get; private set; }
